@@ -121,7 +121,7 @@ namespace AutoSPLocation.Plugin.dll
                         isparentname = spsettingsent.GetAttributeValue<string>("mtcnp_parententity");
                     }
 
-                    if (isparentname != "" && targetEntity.Contains(isparentname) && spsettingsent.Contains("mtcnp_isparent") && spsettingsent.GetAttributeValue<bool>("mtcnp_isparent"))
+                    if (isparentname != "" && targetEntity.GetAttributeValue<EntityReference>(isparentname) != null && spsettingsent.Contains("mtcnp_isparent") && spsettingsent.GetAttributeValue<bool>("mtcnp_isparent"))
                     {
                         this.trace.Trace("isparent is ture and etc");
                         this.trace.Trace("isparent is ture and etc" + isparentname);
@@ -261,7 +261,7 @@ namespace AutoSPLocation.Plugin.dll
 
                                     en["name"] = fielddata;
 
-                                    nId = this.Cheklookuplocationcreate(nlookId, fielddata, service);
+                                    nId = this.Cheklookuplocationcreate(nId, fielddata, service);
                                     s++;
                                 }
                             }
@@ -280,7 +280,7 @@ namespace AutoSPLocation.Plugin.dll
                             en["name"] = this.ReplacespacialChars(fieldname4.Trim());
                             en["relativeurl"] = this.ReplacespacialChars(fieldname4.Trim());
 
-                            sppath = sppath + fieldname4.Trim() + "/";
+                            sppath = sppath + this.ReplacespacialChars(fieldname4.Trim()) + "/";
                             sppath = sppath.TrimEnd('/');
                             nId = service.Create(en);
                             this.CreateSPFolder(service, sppath, er.LogicalName, spsettingsentlook2);
@@ -349,7 +349,7 @@ namespace AutoSPLocation.Plugin.dll
                                 en["parentsiteorlocation"] = new EntityReference("sharepointdocumentlocation", nId);
                                 en["name"] = fielddata;
 
-                                nId = this.Cheklookuplocationcreate(parent, fielddata, service);
+                                nId = this.Cheklookuplocationcreate(nId, fielddata, service);
                                 s++;
                             }
                         }
