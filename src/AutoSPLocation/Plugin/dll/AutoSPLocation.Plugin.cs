@@ -43,7 +43,7 @@ namespace AutoSPLocation.Plugin.dll
                     Entity targetEntity = context.InputParameters["Target"] as Entity;
                     bool flag = false;
 
-                    this.trace.Trace(context.MessageName.ToString());
+                    this.trace.Trace(context.MessageName);
 
                     if (context.MessageName == "Update")
                     {
@@ -63,7 +63,7 @@ namespace AutoSPLocation.Plugin.dll
 
                         foreach (string fil in detailquery)
                         {
-                            if (targetEntity.Contains(fil.ToString()))
+                            if (targetEntity.Contains(fil))
                             {
                                 flag = true;
                                 break;
@@ -108,7 +108,6 @@ namespace AutoSPLocation.Plugin.dll
 
                     string fielddata = string.Empty;
 
-                    string name = string.Empty;
                     string sppath = string.Empty;
                     int s = 0;
 
@@ -136,7 +135,7 @@ namespace AutoSPLocation.Plugin.dll
                         };
 
                         var response = (RetrieveEntityResponse)service.Execute(request);
-                        string primaryfield = response.EntityMetadata.PrimaryNameAttribute.ToString();
+                        string primaryfield = response.EntityMetadata.PrimaryNameAttribute;
                         Entity entity = service.Retrieve(er.LogicalName, er.Id, new ColumnSet(true));
                         string lookename = entity.GetAttributeValue<string>(primaryfield);
                         if (lookename == null || lookename == string.Empty)
@@ -154,12 +153,10 @@ namespace AutoSPLocation.Plugin.dll
                         Guid parent = this.GetParentLoation(service, er.LogicalName, spsettingsentlook2);
 
                         this.trace.Trace("parent location id" + parent.ToString());
-                        bool bcheckparent = true;
                         sppath = string.Empty;
 
                         this.trace.Trace("checkedlookup" + parent.ToString());
 
-                        bool bcheked = true;
                         if (ReturnPathArrayobj.Count > 0)
                         {
                             Guid nlookId = parent;
@@ -167,9 +164,9 @@ namespace AutoSPLocation.Plugin.dll
                             {
                                 for (int i = 0; i < ReturnPathArrayobj2.Count; i++)
                                 {
-                                    if (ReturnPathArrayobj2[i].ToString().Trim().StartsWith("$"))
+                                    if (ReturnPathArrayobj2[i].Trim().StartsWith("$"))
                                     {
-                                        string updFieldname = ReturnPathArrayobj2[i].ToString().Trim(new Char[] { '$' });
+                                        string updFieldname = ReturnPathArrayobj2[i].Trim('$');
 
                                         fielddata = this.ReplacespacialChars(updFieldname.Trim());
 
@@ -179,7 +176,7 @@ namespace AutoSPLocation.Plugin.dll
                                     }
                                     else
                                     {
-                                        fielddata = this.ReplacespacialChars(entity.GetAttributeValue<string>(ReturnPathArrayobj2[i].ToString().Trim()));
+                                        fielddata = this.ReplacespacialChars(entity.GetAttributeValue<string>(ReturnPathArrayobj2[i].Trim()));
 
                                         nlookId = this.Cheklookuplocationcreate(nlookId, fielddata, service);
                                         sppath = sppath + fielddata + "/";
@@ -200,9 +197,9 @@ namespace AutoSPLocation.Plugin.dll
                             sppath = sppath + spsettingsent.GetAttributeValue<string>("mtcasp_name").Trim() + "/";
                             for (int i = 0; i < ReturnPathArrayobj.Count; i++)
                             {
-                                if (ReturnPathArrayobj[i].ToString().Trim().StartsWith("$"))
+                                if (ReturnPathArrayobj[i].Trim().StartsWith("$"))
                                 {
-                                    string updFieldname = ReturnPathArrayobj[i].ToString().Trim(new Char[] { '$' });
+                                    string updFieldname = ReturnPathArrayobj[i].Trim('$');
                                     fielddata = this.ReplacespacialChars(updFieldname.Trim());
                                     sppath = sppath + updFieldname.Trim() + "/";
                                     this.trace.Trace(fielddata);
@@ -270,7 +267,7 @@ namespace AutoSPLocation.Plugin.dll
                         {
                             RetrieveEntityRequest request2 = new RetrieveEntityRequest { EntityFilters = EntityFilters.Entity, LogicalName = targetEntity.LogicalName };
                             RetrieveEntityResponse response2 = (RetrieveEntityResponse)service.Execute(request2);
-                            string fieldname3 = response2.EntityMetadata.PrimaryNameAttribute.ToString();
+                            string fieldname3 = response2.EntityMetadata.PrimaryNameAttribute;
                             string fieldname4 = targetEntity.GetAttributeValue<string>(fieldname3) + "_" + targetEntity.Id.ToString();
                             this.trace.Trace(fieldname4);
                             Entity en = new Entity("sharepointdocumentlocation");
@@ -290,9 +287,9 @@ namespace AutoSPLocation.Plugin.dll
                     {
                         for (int i = 0; i < ReturnPathArrayobj.Count; i++)
                         {
-                            if (ReturnPathArrayobj[i].ToString().Trim().StartsWith("$"))
+                            if (ReturnPathArrayobj[i].Trim().StartsWith("$"))
                             {
-                                string updFieldname = ReturnPathArrayobj[i].ToString().Trim(new Char[] { '$' });
+                                string updFieldname = ReturnPathArrayobj[i].Trim('$');
                                 fielddata = this.GetRelativeurl(updFieldname, service);
                                 fielddata = this.ReplacespacialChars(fielddata);
                                 this.trace.Trace(i + " " + fielddata);
@@ -390,7 +387,7 @@ namespace AutoSPLocation.Plugin.dll
                             "</entity>" +
                           "</fetch>";
 
-                        EntityCollection loca = service.RetrieveMultiple(new FetchExpression(fetch));
+                        service.RetrieveMultiple(new FetchExpression(fetch));
                     }
                 }
             }
@@ -417,9 +414,9 @@ namespace AutoSPLocation.Plugin.dll
             {
                 if (fieldname[i] != null && fieldname[i] != string.Empty)
                 {
-                    if (fieldname[i].ToString().Trim().StartsWith("$"))
+                    if (fieldname[i].Trim().StartsWith("$"))
                     {
-                        if (fieldname[i].Length > 1 && fieldname[i].ToString() != string.Empty)
+                        if (fieldname[i].Length > 1 && fieldname[i] != string.Empty)
                         {
                             ReturnPathArrayobj.Add(fieldname[i].Trim());
                         }
@@ -457,7 +454,7 @@ namespace AutoSPLocation.Plugin.dll
             {
                 if (i == 0)
                 {
-                    ab = HttpUtility.UrlPathEncode(this.ReplacespacialChars(splitName[i].ToString()).Trim());
+                    ab = HttpUtility.UrlPathEncode(this.ReplacespacialChars(splitName[i]).Trim());
                 }
                 else if (i > 0)
                 {
@@ -750,8 +747,7 @@ namespace AutoSPLocation.Plugin.dll
                         en["description"] = RelURL;
                         en["parentsiteorlocation"] = new EntityReference("sharepointsite", ChekLocation_.Id);
                         en["relativeurl"] = RelURL;
-                        Guid parent = service.Create(en);
-                        return parent;
+                        return service.Create(en);
                     }
                 }
             }
@@ -774,7 +770,6 @@ namespace AutoSPLocation.Plugin.dll
         private Guid CheckForLastDocumentLocation(Guid parentid, string relp, IOrganizationService service, Guid regardingobjectid)
         {
             relp = this.ReplacespacialChars(relp);
-            Guid docLocId = Guid.Empty;
 
             string queryDocLoc = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
                             <entity name='sharepointdocumentlocation'>
@@ -797,13 +792,11 @@ namespace AutoSPLocation.Plugin.dll
                 en["parentsiteorlocation"] = new EntityReference("sharepointdocumentlocation", parentid);
                 en["name"] = relp;
                 en["relativeurl"] = relp;
-                docLocId = service.Create(en);
-                return docLocId;
+                return service.Create(en);
             }
             else
             {
-                docLocId = retdocLoc.Entities[0].Id;
-                return docLocId;
+                return retdocLoc.Entities[0].Id;
             }
         }
 
@@ -817,7 +810,6 @@ namespace AutoSPLocation.Plugin.dll
         private Guid Cheklookuplocationcreate(Guid parentid, string relp, IOrganizationService service)
         {
             relp = this.ReplacespacialChars(relp);
-            Guid docLocId = Guid.Empty;
 
             string queryDocLoc = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
                             <entity name='sharepointdocumentlocation'>
@@ -840,13 +832,11 @@ namespace AutoSPLocation.Plugin.dll
                 en["parentsiteorlocation"] = new EntityReference("sharepointdocumentlocation", parentid);
                 en["name"] = relp;
                 en["relativeurl"] = relp;
-                docLocId = service.Create(en);
-                return docLocId;
+                return service.Create(en);
             }
             else
             {
-                docLocId = retdocLoc.Entities[0].Id;
-                return docLocId;
+                return retdocLoc.Entities[0].Id;
             }
         }
 
@@ -857,8 +847,7 @@ namespace AutoSPLocation.Plugin.dll
         /// <returns>bool.</returns>
         private bool ChekFloderpathIsCorrect(string Custompath)
         {
-            bool flag = false;
-            return flag;
+            return false;
         }
 
         /// <summary>
