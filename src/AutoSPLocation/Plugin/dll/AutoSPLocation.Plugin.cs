@@ -41,7 +41,7 @@ namespace AutoSPLocation.Plugin.dll
                 {
                     this.trace.Trace("Target ok");
                     Entity targetEntity = context.InputParameters["Target"] as Entity;
-                    bool flag = false;
+                    bool pathChanged = false;
 
                     this.trace.Trace(context.MessageName);
 
@@ -65,7 +65,7 @@ namespace AutoSPLocation.Plugin.dll
                         {
                             if (targetEntity.Contains(fil))
                             {
-                                flag = true;
+                                pathChanged = true;
                                 break;
                             }
                         }
@@ -75,11 +75,11 @@ namespace AutoSPLocation.Plugin.dll
                             string prent = autopsentity.GetAttributeValue<string>("mtcnp_parententity");
                             if (targetEntity.Contains(prent))
                             {
-                                flag = true;
+                                pathChanged = true;
                             }
                         }
 
-                        if (flag)
+                        if (pathChanged)
                         {
                             targetEntity = service.Retrieve(targetEntity.LogicalName, targetEntity.Id, new ColumnSet(true));
                         }
@@ -109,7 +109,7 @@ namespace AutoSPLocation.Plugin.dll
                     string fielddata = string.Empty;
 
                     string sppath = string.Empty;
-                    int s = 0;
+                    int level = 0;
 
                     Guid nId = new Guid();
                     Entity spsettingsent = this.getautospsettings(service, targetEntity.LogicalName);
@@ -215,7 +215,7 @@ namespace AutoSPLocation.Plugin.dll
 
                                 en["relativeurl"] = fielddata;
 
-                                if (ReturnPathArrayobj.Count == 1 && s == 0)
+                                if (ReturnPathArrayobj.Count == 1 && level == 0)
                                 {
                                     en["regardingobjectid"] = new EntityReference(targetEntity.LogicalName, targetEntity.Id);
                                     en["parentsiteorlocation"] = new EntityReference("sharepointdocumentlocation", nlookId);
@@ -225,9 +225,9 @@ namespace AutoSPLocation.Plugin.dll
 
                                     this.CreateSPFolder(service, sppath, er.LogicalName, spsettingsentlook2);
 
-                                    s++;
+                                    level++;
                                 }
-                                else if (s == 0)
+                                else if (level == 0)
                                 {
                                     en["parentsiteorlocation"] = new EntityReference("sharepointdocumentlocation", nlookId);
                                     en["name"] = fielddata;
@@ -235,9 +235,9 @@ namespace AutoSPLocation.Plugin.dll
                                     nId = this.Cheklookuplocationcreate(nlookId, fielddata, service);
                                     this.trace.Trace("previes" + nId.ToString());
 
-                                    s++;
+                                    level++;
                                 }
-                                else if (s == ReturnPathArrayobj.Count - 1)
+                                else if (level == ReturnPathArrayobj.Count - 1)
                                 {
                                     this.trace.Trace(" cretaeing floder");
                                     en["regardingobjectid"] = new EntityReference(targetEntity.LogicalName, targetEntity.Id);
@@ -246,9 +246,9 @@ namespace AutoSPLocation.Plugin.dll
                                     sppath = sppath.TrimEnd('/');
                                     nId = service.Create(en);
                                     this.CreateSPFolder(service, sppath, er.LogicalName, spsettingsentlook2);
-                                    s++;
+                                    level++;
                                 }
-                                else if (s > 0)
+                                else if (level > 0)
                                 {
                                     this.trace.Trace(" cretaeing 0> location");
 
@@ -259,7 +259,7 @@ namespace AutoSPLocation.Plugin.dll
                                     en["name"] = fielddata;
 
                                     nId = this.Cheklookuplocationcreate(nId, fielddata, service);
-                                    s++;
+                                    level++;
                                 }
                             }
                         }
@@ -267,17 +267,17 @@ namespace AutoSPLocation.Plugin.dll
                         {
                             RetrieveEntityRequest request2 = new RetrieveEntityRequest { EntityFilters = EntityFilters.Entity, LogicalName = targetEntity.LogicalName };
                             RetrieveEntityResponse response2 = (RetrieveEntityResponse)service.Execute(request2);
-                            string fieldname3 = response2.EntityMetadata.PrimaryNameAttribute;
-                            string fieldname4 = targetEntity.GetAttributeValue<string>(fieldname3) + "_" + targetEntity.Id.ToString();
-                            this.trace.Trace(fieldname4);
+                            string targetprimaryfield = response2.EntityMetadata.PrimaryNameAttribute;
+                            string foldername = targetEntity.GetAttributeValue<string>(targetprimaryfield) + "_" + targetEntity.Id.ToString();
+                            this.trace.Trace(foldername);
                             Entity en = new Entity("sharepointdocumentlocation");
 
                             en["regardingobjectid"] = new EntityReference(targetEntity.LogicalName, targetEntity.Id);
                             en["parentsiteorlocation"] = new EntityReference("sharepointdocumentlocation", parent);
-                            en["name"] = this.ReplacespacialChars(fieldname4.Trim());
-                            en["relativeurl"] = this.ReplacespacialChars(fieldname4.Trim());
+                            en["name"] = this.ReplacespacialChars(foldername.Trim());
+                            en["relativeurl"] = this.ReplacespacialChars(foldername.Trim());
 
-                            sppath = sppath + this.ReplacespacialChars(fieldname4.Trim()) + "/";
+                            sppath = sppath + this.ReplacespacialChars(foldername.Trim()) + "/";
                             sppath = sppath.TrimEnd('/');
                             nId = service.Create(en);
                             this.CreateSPFolder(service, sppath, er.LogicalName, spsettingsentlook2);
@@ -308,7 +308,7 @@ namespace AutoSPLocation.Plugin.dll
                             en["relativeurl"] = fielddata;
                             Guid parent = this.GetParentLoation(service, targetEntity.LogicalName, spsettingsentlook1);
 
-                            if (ReturnPathArrayobj.Count == 1 && s == 0)
+                            if (ReturnPathArrayobj.Count == 1 && level == 0)
                             {
                                 en["regardingobjectid"] = new EntityReference(targetEntity.LogicalName, targetEntity.Id);
                                 en["parentsiteorlocation"] = new EntityReference("sharepointdocumentlocation", parent);
@@ -319,19 +319,19 @@ namespace AutoSPLocation.Plugin.dll
 
                                 this.trace.Trace(sppath + " " + i + " " + fielddata);
                                 this.CreateSPFolder(service, sppath, targetEntity.LogicalName, spsettingsentlook1);
-                                s++;
+                                level++;
                                 break;
                             }
-                            else if (s == 0)
+                            else if (level == 0)
                             {
                                 en["parentsiteorlocation"] = new EntityReference("sharepointdocumentlocation", parent);
 
                                 en["name"] = fielddata;
 
                                 nId = this.Cheklookuplocationcreate(parent, fielddata, service);
-                                s++;
+                                level++;
                             }
-                            else if (s == ReturnPathArrayobj.Count - 1)
+                            else if (level == ReturnPathArrayobj.Count - 1)
                             {
                                 en["regardingobjectid"] = new EntityReference(targetEntity.LogicalName, targetEntity.Id);
                                 en["parentsiteorlocation"] = new EntityReference("sharepointdocumentlocation", nId);
@@ -339,15 +339,15 @@ namespace AutoSPLocation.Plugin.dll
                                 sppath = sppath.TrimEnd('/');
                                 nId = service.Create(en);
                                 this.CreateSPFolder(service, sppath, targetEntity.LogicalName, spsettingsentlook1);
-                                s++;
+                                level++;
                             }
-                            else if (s > 0)
+                            else if (level > 0)
                             {
                                 en["parentsiteorlocation"] = new EntityReference("sharepointdocumentlocation", nId);
                                 en["name"] = fielddata;
 
                                 nId = this.Cheklookuplocationcreate(nId, fielddata, service);
-                                s++;
+                                level++;
                             }
                         }
                     }
@@ -448,21 +448,21 @@ namespace AutoSPLocation.Plugin.dll
         public void CreateSPFolder(IOrganizationService service, string FolderPath, string logicalname, Entity spsettingsent)
         {
             string[] splitName = FolderPath.Split('/');
-            string ab = string.Empty;
+            string encodedPath = string.Empty;
 
             for (int i = 0; i < splitName.Length; i++)
             {
                 if (i == 0)
                 {
-                    ab = HttpUtility.UrlPathEncode(this.ReplacespacialChars(splitName[i]).Trim());
+                    encodedPath = HttpUtility.UrlPathEncode(this.ReplacespacialChars(splitName[i]).Trim());
                 }
                 else if (i > 0)
                 {
-                    ab = ab + "/" + HttpUtility.UrlPathEncode(this.ReplacespacialChars(splitName[i]).Trim());
+                    encodedPath = encodedPath + "/" + HttpUtility.UrlPathEncode(this.ReplacespacialChars(splitName[i]).Trim());
                 }
 
                 // Call Create Method
-                this.createFolserInSP(logicalname, ab, service, spsettingsent);
+                this.createFolserInSP(logicalname, encodedPath, service, spsettingsent);
             }
         }
 
@@ -662,10 +662,10 @@ namespace AutoSPLocation.Plugin.dll
                                 + "<condition attribute='lantebex_name' operator='eq' value='AutoCreationSharepointLocation' />"
                                 + "</filter></entity></fetch>";
 
-            EntityCollection streetsCollection = service.RetrieveMultiple(new FetchExpression(fetchquery));
-            if (streetsCollection.Entities.Count > 0)
+            EntityCollection licensingColl = service.RetrieveMultiple(new FetchExpression(fetchquery));
+            if (licensingColl.Entities.Count > 0)
             {
-                return streetsCollection.Entities[0];
+                return licensingColl.Entities[0];
             }
 
             return null;
@@ -740,12 +740,12 @@ namespace AutoSPLocation.Plugin.dll
                     }
                     else
                     {
-                        Entity ChekLocation_ = this.GetSPSite(service, spsettingsent);
+                        Entity defaultSite = this.GetSPSite(service, spsettingsent);
 
                         Entity en = new Entity("sharepointdocumentlocation");
                         en["name"] = "Documents on Default Site 1";
                         en["description"] = RelURL;
-                        en["parentsiteorlocation"] = new EntityReference("sharepointsite", ChekLocation_.Id);
+                        en["parentsiteorlocation"] = new EntityReference("sharepointsite", defaultSite.Id);
                         en["relativeurl"] = RelURL;
                         return service.Create(en);
                     }
